@@ -1,7 +1,7 @@
 using Android.Content;
 using Microsoft.Maui.Devices;
 using System;
-using liangleme.Data.DatabaseHelper;
+using static liangleme.Data.DatabaseHelper;
 
 namespace liangleme.Services
 {

@@ -1,5 +1,5 @@
 using liangleme.Data;
-using liangleme.Data.DatabaseHelper;
+using static liangleme.Data.DatabaseHelper;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

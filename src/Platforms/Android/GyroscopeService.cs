@@ -159,7 +159,7 @@ namespace liangleme.Platforms.Android
                 {
                     // The battery-adjusted rate is cast through int because the helper's return
                     // type differs from SensorDelay.
-                    SensorDelay samplingRate = (SensorDelay)(int)BatteryService.GetAdjustedSamplingRate(SensorDelay.Normal);
+                    SensorDelay samplingRate = (SensorDelay)(int)BatteryService.GetAdjustedSamplingRate((int)SensorDelay.Normal);
                     _sensorManager.RegisterListener(this, _gyroscopeSensor, samplingRate);
                     _isGyroscopeAvailable = true;
                 }
@@ -442,7 +442,7 @@ namespace liangleme.Platforms.Android
             {
                 try
                 {
-                    DatabaseHelper database = DatabaseHelper.Database;
+                    DatabaseService database = DatabaseHelper.Database;
                     string maxRemindersStr = await database.GetSettingAsync("MaxReminders", "3");
                     if (int.TryParse(maxRemindersStr, out int maxReminders))
                     {
@@ -724,7 +724,7 @@ namespace liangleme.Platforms.Android
                 {
                     try
                     {
-                        DatabaseHelper database = DatabaseHelper.Database;
+                        DatabaseService database = DatabaseHelper.Database;
                         var emergencyContacts = await database.GetAllContactsAsync();
                         // With no stored contacts, nothing is sent and _smsSent stays false. The
                         // SMS timer does not restart, so no further send is attempted until a new
@@ -769,7 +769,7 @@ namespace liangleme.Platforms.Android
             try
             {
                 DateTime startTime = DateTime.Now;
-                DatabaseHelper database = DatabaseHelper.Database;
+                DatabaseService database = DatabaseHelper.Database;
 
                 string smsContent = "一条重要通知，我是#用户名，我长时间没有活动了，快来确认下我的身体状况";
                 string smsTemplate = await database.GetSettingAsync("SmsTemplate", smsContent);
