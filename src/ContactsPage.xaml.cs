@@ -269,7 +269,20 @@ namespace liangleme
                 }
             };
 
-            var result = await DisplayAlert("编辑联系人", "修改联系人信息", "保存", "取消");
+            // 以模态页显示编辑表单（与导入列表相同），点击保存或取消后关闭
+            var editResult = new TaskCompletionSource<bool>();
+            var saveItem = new ToolbarItem { Text = "保存" };
+            saveItem.Clicked += (sender, e) => editResult.TrySetResult(true);
+            var cancelItem = new ToolbarItem { Text = "取消" };
+            cancelItem.Clicked += (sender, e) => editResult.TrySetResult(false);
+            await Navigation.PushModalAsync(new NavigationPage(new ContentPage
+            {
+                Title = "编辑联系人",
+                Content = dialogContent,
+                ToolbarItems = { saveItem, cancelItem }
+            }));
+            var result = await editResult.Task;
+            await Navigation.PopModalAsync();
             if (result)
             {
                 if (string.IsNullOrWhiteSpace(nameEntry.Text))

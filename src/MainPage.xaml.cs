@@ -339,6 +339,12 @@ namespace liangleme
             
             // 直接启动前台服务，不使用WorkManager
             Android.App.Application.Context.StartForegroundService(intent);
+
+            // GyroscopeWorker 定期检查服务，服务被系统终止时用这里保存的阈值和超时时间重启它
+            var prefs = Android.App.Application.Context.GetSharedPreferences("liangleme_Prefs", FileCreationMode.Private);
+            prefs.Edit().PutFloat("Threshold", (float)threshold).PutInt("Timeout", timeout).Apply();
+            WorkManager.GetInstance(Android.App.Application.Context).EnqueueUniquePeriodicWork("GyroscopeWorker",
+                ExistingPeriodicWorkPolicy.Keep, PeriodicWorkRequest.Builder.From<GyroscopeWorker>(TimeSpan.FromMinutes(15)).Build());
             
             // The flag is set right after the start request returns. Nothing here confirms the
             // service actually started, and the flag is not restored from the service's real state
@@ -514,7 +520,8 @@ namespace liangleme
                 {
                     try
                     {
-                        // 停止服务
+                        // 停止服务，并取消重启它的 GyroscopeWorker
+                        WorkManager.GetInstance(Android.App.Application.Context).CancelUniqueWork("GyroscopeWorker");
                         Android.Content.Intent intent = new Android.Content.Intent(Android.App.Application.Context, typeof(GyroscopeService));
                         // The running flag is cleared only after StopService returns. If it
                         // throws, the page still shows the service as running.

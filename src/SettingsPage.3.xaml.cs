@@ -515,12 +515,7 @@ public partial class SettingsPage : ContentPage
         BackupList = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new DataTemplate(() =>
-            {
-                var label = new Label();
-                label.SetBinding(Label.TextProperty, ".");
-                return label;
-            })
+            ItemTemplate = new DataTemplate(new BackupItemTemplate().LoadDataTemplate)
         };
         BackupList.SelectionChanged += OnBackupSelected;
 

@@ -44,6 +44,8 @@ public partial class SettingsPage : ContentPage
 
         // 加载敏感度设置
         var sensitivity = await DatabaseHelper.Database.GetSettingAsync("Sensitivity", "中");
+        // 加载时不触发敏感度变更事件，否则会覆盖用户手动设置的阈值
+        SensitivityPicker.SelectedIndexChanged -= OnSensitivityChanged;
         switch (sensitivity)
         {
             case "高":
@@ -59,6 +61,7 @@ public partial class SettingsPage : ContentPage
                 SensitivityPicker.SelectedIndex = 1;
                 break;
         }
+        SensitivityPicker.SelectedIndexChanged += OnSensitivityChanged;
 
         // 加载阈值设置
         var threshold = await DatabaseHelper.Database.GetSettingAsync("Threshold", "0.1");

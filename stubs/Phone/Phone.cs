@@ -1,5 +1,6 @@
 // Stand-in for the phone's screen and touch (PHONE.md): starts the app as Android does, prints the screen, the
 // dialogs and the device events, and turns each command into the touch or device event it stands for.
+using System.Collections.Concurrent;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.Globalization;
 using System.Reflection;
@@ -14,6 +15,7 @@ namespace StandIn;
 public sealed class Phone
 {
     readonly StringWriter? _capture;
+    readonly MainThread _main = new();
     List<(string Text, object Element)> _items = new();
 
     Phone(StringWriter? capture) => _capture = capture;
@@ -26,13 +28,17 @@ public sealed class Phone
         Device.Out = TextWriter.Synchronized(phone._capture ?? Console.Out);
         FreshProcess(typeof(liangleme.MainApplication).Assembly);
 
-        // As Android does: the application class first, then the launcher activity.
-        var app = new liangleme.MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
-        app.OnCreate();
-        new liangleme.MainActivity().PerformCreate(null);
+        // As Android does, on the main thread: the application class first, then the launcher activity.
+        phone._main.Run(() =>
+        {
+            var app = new liangleme.MainApplication(IntPtr.Zero, JniHandleOwnership.DoNotTransfer);
+            app.OnCreate();
+            new liangleme.MainActivity().PerformCreate(null);
+            return true;
+        });
 
         phone.Settle();
-        Device.Out.WriteLine(phone.Screen());
+        Device.Out.WriteLine(phone._main.Run(phone.Screen));
         if (Device.OpenDialog is { } dialog)
             Device.Out.WriteLine(dialog.Line);
         return phone;
@@ -43,6 +49,7 @@ public sealed class Phone
     {
         Device.Out = TextWriter.Null;
         Device.Reset(Device.DataFolder);
+        _main.Quit();
     }
 
     /// <summary>Runs one command line; returns what was printed since the last call when capturing.</summary>
@@ -53,11 +60,16 @@ public sealed class Phone
             if (!Device.AnswerDialog(line.TrimEnd('\r', '\n')))
                 Device.Out.WriteLine($"!! not an answer: {line}");
         }
+        else if (line.Trim().StartsWith("wait "))
+        {
+            // Time passes for the whole phone; the main thread goes on meanwhile.
+            Thread.Sleep(TimeSpan.FromSeconds(Number(line.Trim()[5..])));
+        }
         else
         {
             try
             {
-                Command(line);
+                _main.Run(() => Command(line));
             }
             catch (Exception e) when (e is ArgumentException or InvalidOperationException or FormatException or IndexOutOfRangeException)
             {
@@ -65,11 +77,12 @@ public sealed class Phone
             }
         }
         Settle();
-        Device.Out.WriteLine(Device.OpenDialog?.Line ?? Screen());
+        Device.Out.WriteLine(Device.OpenDialog?.Line ?? _main.Run(Screen));
         return Take();
     }
 
-    string Take()
+    /// <summary>What was printed since the last call, when capturing.</summary>
+    public string Take()
     {
         if (_capture == null)
             return "";
@@ -81,7 +94,7 @@ public sealed class Phone
         }
     }
 
-    void Command(string line)
+    bool Command(string line)
     {
         var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var arg = words.Length > 1 ? words[1] : "";
@@ -162,12 +175,10 @@ public sealed class Phone
                 foreach (var type in running)
                     Android.App.Application.Context.StopService(new Android.Content.Intent(Android.App.Application.Context, type));
                 break;
-            case "wait":
-                Thread.Sleep(TimeSpan.FromSeconds(Number(arg)));
-                break;
             default:
                 throw new ArgumentException($"unknown command: {line}");
         }
+        return true;
     }
 
     static double Number(string text) => double.Parse(text, CultureInfo.InvariantCulture);
@@ -334,18 +345,63 @@ public sealed class Phone
         while (quiet < 8 && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
             Thread.Sleep(50);
-            string? now;
-            try
-            {
-                now = $"{Device.Changes}\n{Device.OpenDialog?.Line}\n{Screen()}";
-            }
-            catch (Exception)
-            {
-                now = null; // the app changed the page while it was read
-            }
-            quiet = now != null && now == last ? quiet + 1 : 0;
+            var now = _main.Run(() => $"{Device.Changes} {_main.Posted}\n{Device.OpenDialog?.Line}\n{Screen()}");
+            quiet = now == last ? quiet + 1 : 0;
             last = now;
         }
+    }
+
+    /// <summary>The phone's main thread: the app's UI work and its awaits come back here, one at a time.</summary>
+    sealed class MainThread : SynchronizationContext
+    {
+        readonly BlockingCollection<Action> _queue = new();
+        public int Posted;
+
+        public MainThread()
+        {
+            new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var work in _queue.GetConsumingEnumerable())
+                    work();
+            }) { IsBackground = true, Name = "main" }.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            Interlocked.Increment(ref Posted);
+            _queue.Add(() =>
+            {
+                try
+                {
+                    d(state);
+                }
+                catch (Exception e)
+                {
+                    // On a phone the app would crash here.
+                    Device.Print($"!! app error: {e}");
+                }
+            });
+        }
+
+        public T Run<T>(Func<T> work)
+        {
+            var done = new TaskCompletionSource<T>();
+            _queue.Add(() =>
+            {
+                try
+                {
+                    done.SetResult(work());
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        public void Quit() => _queue.CompleteAdding();
     }
 
     /// <summary>

@@ -363,7 +363,7 @@ namespace liangleme.Platforms.Android
             // measures how long brightness has held steady.
             bool screenOffForMinTime = (DateTime.Now - _lastScreenStateChange).TotalSeconds > MIN_SCREEN_OFF_TIME;
 
-            if (isScreenOff && screenOffForMinTime)
+            if (isScreenOff && screenOffForMinTime && !NightModeService.ShouldPauseDetectionAsync().GetAwaiter().GetResult())
             {
                 SendNotification();
 
@@ -428,6 +428,13 @@ namespace liangleme.Platforms.Android
 
         private void OnInactivityTimeout(object? sender, System.Timers.ElapsedEventArgs e)
         {
+            // 夜间模式时段内暂停检测：不发提醒，重新开始计时
+            if (NightModeService.ShouldPauseDetectionAsync().GetAwaiter().GetResult())
+            {
+                _inactivityTimer?.Start();
+                return;
+            }
+
             SendNotification();
 
             _notificationTimer = new System.Timers.Timer(30 * 1000);
@@ -543,8 +550,8 @@ namespace liangleme.Platforms.Android
         {
             // The 30 second grace period gives the cancel action time to work. Cancel, confirm,
             // movement and shake all clear _notificationSent or dispose this timer, so the send is
-            // skipped.
-            if (_notificationSent && !_smsSent)
+            // skipped. Night mode pauses the send as well.
+            if (_notificationSent && !_smsSent && !NightModeService.ShouldPauseSmsAsync().GetAwaiter().GetResult())
             {
                 SendEmergencySms();
             }
