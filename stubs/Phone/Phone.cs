@@ -342,7 +342,8 @@ public sealed class Phone
         string? last = null;
         var quiet = 0;
         var clock = Stopwatch.StartNew();
-        while (quiet < 8 && clock.Elapsed < TimeSpan.FromSeconds(20))
+        // An event handler of the app still running, and not waiting for the user, may be waiting for slow work.
+        while (quiet < (_main.Running > 0 && Device.OpenDialog == null ? 40 : 8) && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
             Thread.Sleep(50);
             var now = _main.Run(() => $"{Device.Changes} {_main.Posted}\n{Device.OpenDialog?.Line}\n{Screen()}");
@@ -356,6 +357,8 @@ public sealed class Phone
     {
         readonly BlockingCollection<Action> _queue = new();
         public int Posted;
+        // The app's async event handlers started here and not finished yet.
+        public int Running;
 
         public MainThread()
         {
@@ -400,6 +403,9 @@ public sealed class Phone
             });
             return done.Task.GetAwaiter().GetResult();
         }
+
+        public override void OperationStarted() => Interlocked.Increment(ref Running);
+        public override void OperationCompleted() => Interlocked.Decrement(ref Running);
 
         public void Quit() => _queue.CompleteAdding();
     }
