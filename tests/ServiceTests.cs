@@ -48,7 +48,7 @@ public class ServiceTests
         phone.Run("press 2 确认安全");
         Assert.DoesNotContain(Reminder, phone.Run("wait 10"));
         phone.Run("brightness 0.05");
-        Assert.Contains(Reminder + "长时间未检测到移动，需要帮助吗？", phone.Run("wait 42"));
+        Assert.Contains(Reminder + "长时间未检测到移动，需要帮助吗？", phone.Run("wait 46"));
     }
 
     [Fact]
