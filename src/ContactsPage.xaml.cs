@@ -348,7 +348,10 @@ namespace liangleme
                 // Any status other than Granted ends the import before the address book is read.
                 if (status != PermissionStatus.Granted)
                 {
-                    await DisplayAlert("权限不足", "需要联系人读取权限才能导入联系人", "前往设置", "取消");
+                    if (await DisplayAlert("权限不足", "需要联系人读取权限才能导入联系人", "前往设置", "取消"))
+                    {
+                        await Services.PermissionService.OpenAppPermissionSettingsAsync();
+                    }
                     return;
                 }
 

@@ -48,7 +48,7 @@ namespace liangleme
         /// </summary>
         private async void OnBatteryModeChanged(object sender, BatteryModeChangedEventArgs e)
         {
-            if (e.NewMode == BatteryMode.LowBattery)
+            if (e.NewMode == BatteryMode.LowBattery || e.NewMode == BatteryMode.PowerSaving)
             {
                 await DisplayAlert("低电量提醒", 
                     "设备电量偏低，为了节省电量，应用已自动进入低电量模式：\n" +
@@ -286,8 +286,13 @@ namespace liangleme
             GyroscopeDataLabel.Text = $"X: {data.AngularVelocity.X:F2}, Y: {data.AngularVelocity.Y:F2}, Z: {data.AngularVelocity.Z:F2}";
         }
 
-        private void LoadSettings()
+        private async void LoadSettings()
         {
+            // 初始化电池服务的省电模式与低电量自动开启状态
+            var powerSavingMode = await DatabaseHelper.Database.GetSettingAsync("PowerSavingMode", "false");
+            BatteryService.IsPowerSavingModeEnabled = bool.Parse(powerSavingMode);
+            var lowBatteryAutoEnable = await DatabaseHelper.Database.GetSettingAsync("LowBatteryAutoEnable", "true");
+            BatteryService.IsLowBatteryAutoEnable = bool.Parse(lowBatteryAutoEnable);
         }
 
         /// <summary>

@@ -164,9 +164,11 @@ public partial class SettingsPage : ContentPage
 
         // 加载夜间模式星期设置
         var weekdaysStr = await DatabaseHelper.Database.GetSettingAsync("NightModeWeekdays", "1,2,3,4,5,6,7");
-        // Every comma-separated piece must parse as an int. An empty stored string, which is what
-        // clearing all weekday boxes saves, makes int.Parse throw here.
-        var weekdays = weekdaysStr.Split(',').Select(int.Parse).ToHashSet();
+        // An empty stored string, which is what clearing all weekday boxes saves, means no day.
+        var weekdays = weekdaysStr.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToHashSet();
+        // 加载时不触发星期变更事件，否则各复选框会同时保存不完整的星期集合
+        var weekdayChecks = new[] { MondayCheck, TuesdayCheck, WednesdayCheck, ThursdayCheck, FridayCheck, SaturdayCheck, SundayCheck };
+        foreach (var check in weekdayChecks) check.CheckedChanged -= OnWeekdayCheckedChanged;
         MondayCheck.IsChecked = weekdays.Contains(1);
         TuesdayCheck.IsChecked = weekdays.Contains(2);
         WednesdayCheck.IsChecked = weekdays.Contains(3);
@@ -174,6 +176,7 @@ public partial class SettingsPage : ContentPage
         FridayCheck.IsChecked = weekdays.Contains(5);
         SaturdayCheck.IsChecked = weekdays.Contains(6);
         SundayCheck.IsChecked = weekdays.Contains(7);
+        foreach (var check in weekdayChecks) check.CheckedChanged += OnWeekdayCheckedChanged;
 
         // 加载提醒方式设置
         var reminderMode = await DatabaseHelper.Database.GetSettingAsync("ReminderMode", "震动+铃声");

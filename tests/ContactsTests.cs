@@ -94,8 +94,10 @@ public class ContactsTests
         var phone = OnContactsPage(out _);
         phone.Run("addressbook 王五 13800000005");
         phone.RunAll("tap 添加", "从通讯录导入");
-        Assert.Contains("?? ALERT 权限不足 | 需要联系人读取权限才能导入联系人", phone.Run("拒绝"));
-        phone.Run("取消");
+        Assert.Contains("?? ALERT 权限不足 | 需要联系人读取权限才能导入联系人 | 前往设置 / 取消", phone.Run("拒绝"));
+        Assert.DoesNotContain(">> OPEN", phone.Run("取消"));
+        phone.RunAll("tap 添加", "从通讯录导入");
+        Assert.Contains(">> OPEN app-settings:", phone.Run("前往设置"));
         Assert.Empty(Phones.Contacts());
     }
 

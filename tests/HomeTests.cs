@@ -90,6 +90,23 @@ public class HomeTests
         Assert.Contains("?? ALERT 低电量提醒", phone.Run("battery 0.15 discharging"));
         phone.Run("确定");
         Assert.Contains("?? ALERT 提示 | 设备电量恢复正常，应用已退出低电量模式", phone.Run("battery 0.8 discharging"));
+        phone.Run("确定");
+        // Under 10% the default low-battery auto mode turns power saving on, announced as low battery too.
+        Assert.Contains("?? ALERT 低电量提醒", phone.Run("battery 0.05 discharging"));
+        Assert.Equal(Services.BatteryMode.PowerSaving, Services.BatteryService.CurrentMode);
+    }
+
+    [Fact]
+    public void StoredPowerSavingIsInEffectFromTheStart()
+    {
+        Phones.FirstLaunch().Stop();
+        Phones.Setting("PowerSavingMode", "True");
+        var phone = Phone.Start(Device.DataFolder, capture: true);
+        // Announced once, unless the setting was read before Home began to listen.
+        if (phone.Take().Contains("?? ALERT 低电量提醒"))
+            phone.Run("确定");
+        Assert.DoesNotContain("?? ALERT", phone.Run("battery 0.15 discharging"));
+        Assert.Equal(Services.BatteryMode.PowerSaving, Services.BatteryService.CurrentMode);
     }
 
     [Fact]

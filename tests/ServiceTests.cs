@@ -7,7 +7,7 @@ namespace liangleme.Tests;
 // 30 seconds to the SMS countdown and 30 more to the SMS.
 public class ServiceTests
 {
-    const string Reminder = ">> NOTIFY 2 Sports Monitoring Reminder - 警报 | ";
+    internal const string Reminder = ">> NOTIFY 2 Sports Monitoring Reminder - 警报 | ";
     const string Countdown = ">> NOTIFY 4 Sports Monitoring Reminder - 紧急短信即将发送 | 30秒后将发送紧急短信，点击取消发送 | 取消发送";
 
     /// <summary>A phone with two contacts that starts monitoring from the Home page.</summary>
@@ -153,16 +153,22 @@ public class ServiceTests
         Assert.DoesNotContain(">> SERVICE START", phone.Run("work"));
     }
 
-    [Fact]
-    public void NightModePausesDetectionAndTheSms()
+    /// <summary>Night mode on every day, from an hour ago to an hour from now.</summary>
+    internal static (string Key, string Value)[] NightNow()
     {
         var now = DateTime.Now.TimeOfDay;
-        var night = new[]
+        return new[]
         {
             ("NightModeEnabled", "True"), ("NightModeWeekdays", "1,2,3,4,5,6,7"),
             ("NightModeStartTime", now.Add(TimeSpan.FromHours(-1)).ToString(@"hh\:mm\:ss").Replace("-", "")),
             ("NightModeEndTime", TimeSpan.FromTicks((now.Ticks + TimeSpan.TicksPerHour) % TimeSpan.TicksPerDay).ToString(@"hh\:mm\:ss"))
         };
+    }
+
+    [Fact]
+    public void NightModePausesDetectionAndTheSms()
+    {
+        var night = NightNow();
         var phone = Monitoring(out _, settings: night);
         Assert.DoesNotContain(Reminder, phone.Run("wait 12"));
 

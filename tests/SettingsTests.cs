@@ -8,11 +8,11 @@ namespace liangleme.Tests;
 // [24] power saving, [25] low-battery auto, [26] battery settings, [27] auto-start, [28] app settings.
 public class SettingsTests
 {
-    /// <summary>Answers 确定 to each hint that is open; returns all that was printed meanwhile.</summary>
+    /// <summary>Answers 确定 to each alert that is open; returns all that was printed meanwhile.</summary>
     static string AnswerAll(Phone phone, string output)
     {
         var all = "";
-        while (output.Contains("?? ALERT 提示"))
+        while (output.Contains("?? ALERT "))
             all += output = phone.Run("确定");
         return all;
     }
@@ -72,6 +72,40 @@ public class SettingsTests
         })
             Assert.Contains(line, screen);
         Assert.Equal(("5", "7200", "0.33"), (Phones.Setting("DetectionInterval"), Phones.Setting("ReminderInterval"), Phones.Setting("Threshold")));
+    }
+
+    [Fact]
+    public void WeekdaysStayAsTickedAcrossReopeningsAndStarts()
+    {
+        var phone = Phones.FirstLaunch();
+        phone.RunAll("tap ⚙️", "toggle 14", "toggle 18", "back", "tap ⚙️", "back", "tap ⚙️", "back");
+        phone.Stop();
+        phone = Phone.Start(Device.DataFolder, capture: true);
+        var screen = phone.RunAll("tap ⚙️", "back", "tap ⚙️");
+        foreach (var line in new[] { "[13] Check: on", "[14] Check: off", "[15] Check: on", "[18] Check: off", "[19] Check: on" })
+            Assert.Contains(line, screen);
+        using var db = new SQLite.SQLiteConnection(Path.Combine(Device.DataFolder, "LiangLiaoMe.db3"));
+        Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM Settings WHERE Key = ?", "NightModeWeekdays"));
+        Assert.Equal("1,3,4,5,7", Phones.Setting("NightModeWeekdays"));
+    }
+
+    [Fact]
+    public void WithNoWeekdayTheWholePageLoadsAndNightModeDoesNotPause()
+    {
+        var phone = Phones.FirstLaunch();
+        Phones.AddContact("张三", "13800000001");
+        foreach (var (key, value) in ServiceTests.NightNow())
+            Phones.Setting(key, value);
+        AnswerAll(phone, phone.Run("tap ⚙️"));
+        phone.RunAll("toggle 13", "toggle 14", "toggle 15", "toggle 16", "toggle 17", "toggle 18", "toggle 19", "back");
+        var screen = AnswerAll(phone, phone.Run("tap ⚙️"));
+        Assert.DoesNotContain("!! app error", screen);
+        foreach (var line in new[] { "[13] Check: off", "[19] Check: off", "[20] Picker(选择提醒方式): 震动+铃声", "[22] Entry(30): 30", "[25] Switch: on" })
+            Assert.Contains(line, screen);
+        phone.Run("back");
+        Phones.Setting("DetectionInterval", "5");
+        phone.RunAll("tap 开启监测", "确定");
+        Assert.Contains(ServiceTests.Reminder, phone.Run("wait 6"));
     }
 
     [Fact]

@@ -52,9 +52,8 @@ namespace liangleme.Services
 
             // 从数据库中读取启用的日期
             string weekdaysStr = await Database.GetSettingAsync("NightModeWeekdays", "1,2,3,4,5");
-            // int.Parse throws on an empty or non-numeric entry, so a blank weekday setting throws
-            // instead of matching no days.
-            var weekdays = new List<int>(Array.ConvertAll(weekdaysStr.Split(','), int.Parse));
+            // 空字符串表示未选择任何日期
+            var weekdays = new List<int>(Array.ConvertAll(weekdaysStr.Split(',', StringSplitOptions.RemoveEmptyEntries), int.Parse));
             
             // 检查当前日期是否在启用的日期列表中（1=周一，7=周日）
             int currentDayOfWeek = (int)now.DayOfWeek;

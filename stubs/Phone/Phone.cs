@@ -410,17 +410,22 @@ public sealed class Phone
         public void Quit() => _queue.CompleteAdding();
     }
 
+    /// <summary>The values the app's own initializers gave its static fields at the first start.</summary>
+    static Dictionary<FieldInfo, object?>? _firstValues;
+
     /// <summary>
-    /// A new start is a new process: the app's static fields go back to their first values.
+    /// A new start is a new process: the app's static fields go back to their first values. The runtime
+    /// runs a type initializer only once, so the first start remembers what they gave.
     /// </summary>
     static void FreshProcess(Assembly app)
     {
-        foreach (var type in app.GetTypes().Where(t => !t.ContainsGenericParameters))
-        {
-            foreach (var field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                if (!field.IsLiteral && !field.IsInitOnly)
-                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
-            type.TypeInitializer?.Invoke(null, null);
-        }
+        if (_firstValues == null)
+            _firstValues = app.GetTypes().Where(t => !t.ContainsGenericParameters)
+                .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Where(field => !field.IsLiteral && !field.IsInitOnly)
+                .ToDictionary(field => field, field => field.GetValue(null));
+        else
+            foreach (var (field, value) in _firstValues)
+                field.SetValue(null, value);
     }
 }
