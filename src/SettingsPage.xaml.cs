@@ -420,9 +420,14 @@ public partial class SettingsPage : ContentPage
         if (int.TryParse(DetectionIntervalEntry.Text, out var value))
         {
             var unit = DetectionIntervalUnitPicker.SelectedItem.ToString();
-            // Unlike the unfocus handlers, this path runs no range check, so values outside 5
-            // seconds–10 days can be stored here.
+            // The same 5 seconds–10 days range as the unfocus handler. A value outside it is not
+            // stored, and the unit stays selected for the next entry.
             var seconds = ConvertToSeconds(value, unit);
+            if (seconds < 5 || seconds > 864000) // 5秒到10天
+            {
+                await DisplayAlert("提示", "检测间隔应在5秒到10天之间", "确定");
+                return;
+            }
             await DatabaseHelper.Database.AddOrUpdateSettingAsync("DetectionInterval", seconds.ToString(), "检测间隔时间（秒）");
             await DatabaseHelper.Database.AddOrUpdateSettingAsync("DetectionIntervalUnit", unit, "检测间隔时间单位");
         }
@@ -439,8 +444,14 @@ public partial class SettingsPage : ContentPage
         if (int.TryParse(ReminderIntervalEntry.Text, out var value))
         {
             var unit = ReminderIntervalUnitPicker.SelectedItem.ToString();
-            // No 24-hour limit is checked on this path either.
+            // The same 5 seconds–24 hours range as the unfocus handler; a value outside it is not
+            // stored.
             var seconds = ConvertToSeconds(value, unit);
+            if (seconds < 5 || seconds > 86400) // 5秒到24小时
+            {
+                await DisplayAlert("提示", "提醒间隔应在5秒到24小时之间", "确定");
+                return;
+            }
             await DatabaseHelper.Database.AddOrUpdateSettingAsync("ReminderInterval", seconds.ToString(), "单次提醒间隔时间（秒）");
             await DatabaseHelper.Database.AddOrUpdateSettingAsync("ReminderIntervalUnit", unit, "提醒间隔时间单位");
         }

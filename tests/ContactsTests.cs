@@ -95,9 +95,9 @@ public class ContactsTests
         phone.Run("addressbook 王五 13800000005");
         phone.RunAll("tap 添加", "从通讯录导入");
         Assert.Contains("?? ALERT 权限不足 | 需要联系人读取权限才能导入联系人 | 前往设置 / 取消", phone.Run("拒绝"));
-        Assert.DoesNotContain(">> OPEN", phone.Run("取消"));
+        Assert.DoesNotContain(">> ACTIVITY", phone.Run("取消"));
         phone.RunAll("tap 添加", "从通讯录导入");
-        Assert.Contains(">> OPEN app-settings:", phone.Run("前往设置"));
+        Assert.Contains(">> ACTIVITY android.settings.APPLICATION_DETAILS_SETTINGS package:com.companyname.liangleme", phone.Run("前往设置"));
         Assert.Empty(Phones.Contacts());
     }
 

@@ -34,7 +34,7 @@ public class HomeTests
         phone.Run("tap 管理联系人");
         Assert.Contains("?? ALERT 权限提示", phone.Run("back"));
         Assert.Contains("?? ALERT 权限提示 | 部分权限未授予，可能影响应用功能。 | 前往设置 / 取消", phone.Run("确定"));
-        Assert.Contains(">> OPEN app-settings:", phone.Run("前往设置"));
+        Assert.Contains(">> ACTIVITY android.settings.APPLICATION_DETAILS_SETTINGS package:com.companyname.liangleme", phone.Run("前往设置"));
     }
 
     [Fact]
@@ -47,7 +47,7 @@ public class HomeTests
         Phones.AddContact("张三", "13800000001");
         Assert.Contains("?? ALERT 权限不足 | 启动监测需要以下权限：\\n传感器权限\\n短信权限\\n\\n是否前往设置页面开启？ | 前往设置 / 取消",
             phone.Run("tap 开启监测"));
-        Assert.Contains(">> OPEN app-settings:", phone.Run("前往设置"));
+        Assert.Contains(">> ACTIVITY android.settings.APPLICATION_DETAILS_SETTINGS package:com.companyname.liangleme", phone.Run("前往设置"));
         Assert.Empty(Device.Services);
     }
 

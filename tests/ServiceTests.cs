@@ -42,13 +42,12 @@ public class ServiceTests
         var phone = Monitoring(out var started, gyroscope: false);
         Assert.Contains(">> NOTIFY 3 Sports Monitoring Reminder - 硬件错误 | 无法访问陀螺仪传感器，已切换到备用检测模式：屏幕亮度+静置时长", started);
         Assert.Empty(Device.SensorListeners);
-        // The inactivity countdown runs without a sensor too; once that reminder is confirmed, only the
-        // fallback is left, and it reminds only when the brightness has stayed low.
+        // The inactivity countdown runs without a sensor too, and its reminder leads to the SMS countdown; beside
+        // it the fallback reminds once the brightness (0..255 on the phone) has stayed low for 30 seconds.
         Assert.Contains(Reminder, phone.Run("wait 6"));
-        phone.Run("press 2 确认安全");
-        Assert.DoesNotContain(Reminder, phone.Run("wait 10"));
         phone.Run("brightness 0.05");
-        Assert.Contains(Reminder + "长时间未检测到移动，需要帮助吗？", phone.Run("wait 46"));
+        Assert.DoesNotContain(Reminder, phone.Run("wait 29"));
+        Assert.Contains(Reminder + "长时间未检测到移动，需要帮助吗？", phone.Run("wait 12"));
     }
 
     [Fact]
@@ -68,12 +67,14 @@ public class ServiceTests
     [Fact]
     public void InactivityRemindsThenCountsDownThenTextsEveryContactFromTheTemplate()
     {
-        var phone = Monitoring(out _, settings: ("SmsTemplate", "我是#用户名，{ContactName}，已{InactivityDuration}未活动，{CurrentTime}"));
+        // Longer than one SMS once filled in.
+        const string Tail = "，请尽快打电话或者来家里确认一下我的身体状况，如果联系不上请直接拨打急救电话。";
+        var phone = Monitoring(out _, settings: ("SmsTemplate", "我是#用户名，{ContactName}，已{InactivityDuration}未活动，{CurrentTime}" + Tail));
         Assert.DoesNotContain(Reminder, phone.Run("gyro 0.05 0.05 0.05"));
         Assert.Contains(Reminder + "长时间未检测到移动，需要帮助吗？ | 确认安全 / 延长10分钟", phone.Run("wait 6"));
         Assert.Contains(Countdown, phone.Run("wait 31"));
         var sent = phone.Run("wait 33");
-        Assert.Matches(@">> SMS 13800000001 \| 我是小明，张三，已0小时1分钟\d+秒未活动，\d{4}-\d\d-\d\d \d\d:\d\d:\d\d", sent);
+        Assert.Matches(@">> SMS 13800000001 \| 我是小明，张三，已0小时1分钟\d+秒未活动，\d{4}-\d\d-\d\d \d\d:\d\d:\d\d" + Tail, sent);
         Assert.Matches(@">> SMS 13800000002 \| 我是小明，李四，已0小时1分钟\d+秒未活动", sent);
         var history = DatabaseHelper.Database.GetAllSmsHistoryAsync().Result;
         Assert.Equal(2, history.Count(h => h.Status && !h.IsTest));
@@ -108,7 +109,10 @@ public class ServiceTests
         var confirmed = phone.Run("press 2 确认安全");
         Assert.Contains(">> SERVICE START GyroscopeService | action=USER_CONFIRMED_SAFE", confirmed);
         Assert.Contains(">> NOTIFY 1 Sports Monitoring Reminder - 紧急监测 | 安全已确认，继续监测", confirmed);
-        Assert.DoesNotContain(">> NOTIFY 4", phone.Run("wait 31"));
+        var later = phone.Run("wait 31");
+        Assert.DoesNotContain(">> NOTIFY 4", later);
+        // The countdown starts again, so a phone that still lies still is reminded again.
+        Assert.Contains(Reminder, later);
     }
 
     [Fact]
@@ -117,8 +121,10 @@ public class ServiceTests
         var phone = Monitoring(out _);
         phone.Run("wait 6");
         Assert.Contains(">> NOTIFY 1 Sports Monitoring Reminder - 紧急监测 | 检测已延长10分钟", phone.Run("press 2 延长10分钟"));
-        phone.Run("gyro 0.3 0 0");
         Assert.DoesNotContain(Reminder, phone.Run("wait 7"));
+        // The extension holds for that countdown only: after movement the interval is 5 seconds again.
+        phone.Run("gyro 0.3 0 0");
+        Assert.Contains(Reminder, phone.Run("wait 6"));
     }
 
     [Fact]
@@ -127,7 +133,9 @@ public class ServiceTests
         var phone = Monitoring(out _);
         phone.Run("wait 37");
         Assert.Contains(">> NOTIFY 1 Sports Monitoring Reminder - 紧急监测 | 紧急短信发送已取消", phone.Run("press 4 取消发送"));
-        Assert.DoesNotContain(">> SMS", phone.Run("wait 31"));
+        var later = phone.Run("wait 31");
+        Assert.DoesNotContain(">> SMS", later);
+        Assert.Contains(Reminder, later);
     }
 
     [Fact]
@@ -139,6 +147,7 @@ public class ServiceTests
         var shaken = phone.RunAll(Enumerable.Repeat("gyro 0.9 0.9 0.9", 10).ToArray());
         Assert.Contains(">> NOTIFY-CANCEL 2", shaken);
         Assert.Contains(">> NOTIFY 1 Sports Monitoring Reminder - 紧急监测 | 检测到晃动，已确认安全，继续监测", shaken);
+        Assert.Contains(Reminder, phone.Run("wait 6"));
     }
 
     [Fact]

@@ -45,6 +45,9 @@ public class SettingsTests
         Assert.Contains("[1] Picker(选择主题): 深色模式", phone.Run("tap ⚙️"));
         phone.Run("pick 1 浅色模式");
         Assert.Equal(AppTheme.Light, Microsoft.Maui.Controls.Application.Current!.UserAppTheme);
+        // Following the system pins no theme of its own.
+        phone.Run("pick 1 跟随系统");
+        Assert.Equal(AppTheme.Unspecified, Microsoft.Maui.Controls.Application.Current!.UserAppTheme);
     }
 
     [Fact]
@@ -53,7 +56,7 @@ public class SettingsTests
         var phone = Phones.FirstLaunch();
         phone.RunAll("tap ⚙️", "type 2 小红", "pick 3 低");
         Assert.Equal("0.5", Phones.Setting("Threshold"));
-        phone.RunAll("type 4 0.33", "pick 6 秒", "type 5 5", "pick 8 小时", "type 7 2", "type 9 5", "pick 20 仅震动",
+        phone.RunAll("type 4 0.33", "pick 6 秒", "type 5 5", "pick 8 小时", "确定", "type 7 2", "type 9 5", "pick 20 仅震动",
             "type 21 我是#用户名，{ContactName}请注意", "type 22 60");
         Assert.Contains("?? ALERT 提示 | 已启用夜间模式", phone.Run("toggle 10"));
         phone.RunAll("确定", "time 11 21:30", "time 12 06:15", "toggle 19");
@@ -123,7 +126,11 @@ public class SettingsTests
         Assert.Contains("?? ALERT 提示 | 短信模板不能为空", phone.RunAll("确定", "type 21  "));
         var tooLong = new string('长', 141);
         Assert.Contains("?? ALERT 提示 | 短信模板不能超过140个字符", phone.RunAll("确定", $"type 21 {tooLong}"));
+        // A new unit is checked against the same ranges: 30 days and 30 hours are refused.
+        Assert.Contains("?? ALERT 提示 | 检测间隔应在5秒到10天之间", phone.RunAll("确定", "type 5 30", "pick 6 天"));
+        Assert.Contains("?? ALERT 提示 | 提醒间隔应在5秒到24小时之间", phone.RunAll("确定", "pick 8 小时"));
         phone.Run("确定");
+        Assert.Equal(("30", "30"), (Phones.Setting("DetectionInterval"), Phones.Setting("ReminderInterval")));
 
         Assert.Equal(("(none)", "(none)", "(none)"), (Phones.Setting("Threshold"), Phones.Setting("MaxReminders"), Phones.Setting("SmsSendDelay")));
         Assert.NotEqual("867600", Phones.Setting("DetectionInterval"));

@@ -86,7 +86,11 @@ namespace liangleme.Services
             }
             catch (Exception ex)
             {
-                // 权限检查失败处理
+                // 权限检查失败处理：未能检查的权限按未授权返回，调用方总能取到每个键
+                foreach (var key in new[] { "传感器权限", "短信权限", "通知权限" })
+                {
+                    permissions.TryAdd(key, false);
+                }
             }
 
             return permissions;
@@ -109,8 +113,8 @@ namespace liangleme.Services
         /// </summary>
         public static async Task OpenAppPermissionSettingsAsync()
         {
-            // The app-settings URI opens this app's settings page through the MAUI launcher.
-            await Launcher.OpenAsync("app-settings:");
+            // Android 没有 app-settings: 这一 URI，改为打开本应用的应用信息页面
+            await DeviceAdapterService.OpenBackgroundPermissionSettingsAsync();
         }
 
         /// <summary>

@@ -36,14 +36,13 @@ namespace liangleme.Services
             // 应用 MAUI 标准主题
             if (Application.Current != null)
             {
-                // Read before UserAppTheme is set so System maps to the current platform theme.
-                var systemTheme = Application.Current.RequestedTheme;
+                // 跟随系统时不固定主题（Unspecified），应用随设备主题变化
                 Application.Current.UserAppTheme = themeMode switch
                 {
                     ThemeMode.Light => AppTheme.Light,
                     ThemeMode.Dark => AppTheme.Dark,
-                    ThemeMode.System => systemTheme,
-                    _ => systemTheme
+                    ThemeMode.System => AppTheme.Unspecified,
+                    _ => AppTheme.Unspecified
                 };
             }
         }

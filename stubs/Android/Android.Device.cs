@@ -126,8 +126,9 @@ namespace Android.Provider
         {
             public const string ScreenBrightness = "screen_brightness";
 
+            /// <summary>Android keeps the brightness setting as a whole number 0..255; the console sets it as 0..1.</summary>
             public static float GetFloat(ContentResolver? cr, string? name, float def) =>
-                name == ScreenBrightness ? Device.Brightness : def;
+                name == ScreenBrightness ? MathF.Round(Device.Brightness * 255) : def;
         }
     }
 }
@@ -138,15 +139,36 @@ namespace Android.Telephony
     {
         public static SmsManager Default { get; } = new();
 
-        /// <summary>Puts the message in the outbox; without the SMS permission Android refuses it.</summary>
+        /// <summary>
+        /// Puts the message in the outbox; without the SMS permission Android refuses it. A text longer than one
+        /// SMS (160 characters of plain ASCII, else 70) has no PDU, and Android drops it with no exception.
+        /// </summary>
         public void SendTextMessage(string? destinationAddress, string? scAddress, string? text,
             Android.App.PendingIntent? sentIntent, Android.App.PendingIntent? deliveryIntent)
+        {
+            if (DivideMessage(text ?? "").Count == 1)
+                SendMultipartTextMessage(destinationAddress, scAddress, new[] { text ?? "" }, null, null);
+        }
+
+        /// <summary>Parts of at most 153 ASCII characters or 67 others, or one part when the text fits one SMS.</summary>
+        public IList<string> DivideMessage(string text)
+        {
+            int single = text.All(char.IsAscii) ? 160 : 70, part = single == 160 ? 153 : 67;
+            if (text.Length <= single)
+                return new List<string> { text };
+            return text.Chunk(part).Select(c => new string(c)).ToList();
+        }
+
+        /// <summary>The parts reach the recipient as one message.</summary>
+        public void SendMultipartTextMessage(string? destinationAddress, string? scAddress, IList<string> parts,
+            IList<Android.App.PendingIntent>? sentIntents, IList<Android.App.PendingIntent>? deliveryIntents)
         {
             if (Device.PermissionStatus("Sms") != Microsoft.Maui.ApplicationModel.PermissionStatus.Granted)
                 throw new Java.Lang.SecurityException("Sending SMS message: uid does not have android.permission.SEND_SMS.");
             if (string.IsNullOrEmpty(destinationAddress))
                 throw new ArgumentException("Invalid destinationAddress");
-            lock (Device.Lock) Device.Outbox.Add((destinationAddress, text ?? ""));
+            var text = string.Concat(parts);
+            lock (Device.Lock) Device.Outbox.Add((destinationAddress, text));
             Device.Print($">> SMS {destinationAddress} | {text}");
         }
     }

@@ -153,10 +153,15 @@ static class Essentials
 
     sealed class PhoneLauncher : ILauncher
     {
-        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+        /// <summary>Android opens a URI in an app for its scheme: this phone has a browser, dialer, messages and mail.</summary>
+        static bool HasApp(Uri uri) => uri.Scheme is "http" or "https" or "tel" or "sms" or "smsto" or "mailto";
+
+        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(HasApp(uri));
 
         public Task<bool> OpenAsync(Uri uri)
         {
+            if (!HasApp(uri))
+                throw new Android.Content.ActivityNotFoundException($"No Activity found to handle Intent {{ act=android.intent.action.VIEW dat={uri} }}");
             Device.Print($">> OPEN {uri}");
             return Task.FromResult(true);
         }

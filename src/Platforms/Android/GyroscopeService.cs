@@ -73,6 +73,8 @@ namespace liangleme.Platforms.Android
                     _smsSendTimer.Dispose();
                     _smsSendTimer = null;
                 }
+                // 已触发的检测计时器不会自行重启，确认后重新开始计时
+                ResetTimers();
                 return AndroidApp.StartCommandResult.NotSticky;
             }
 
@@ -94,21 +96,21 @@ namespace liangleme.Platforms.Android
                     _smsSendTimer.Dispose();
                     _smsSendTimer = null;
                 }
-                // The extension adds to the current timeout and persists. Repeated extends keep
-                // growing it: 60 seconds plus two extends of 10 minutes gives 1260 seconds.
-                _timeoutSeconds += extendMinutes * 60;
+                // The extension applies to this countdown only: 60 seconds plus an extend of 10
+                // minutes gives 660 seconds once, and ResetTimers goes back to _timeoutSeconds.
+                int extendedSeconds = _timeoutSeconds + extendMinutes * 60;
                 // Stopping and restarting the timer restarts the countdown from zero with the new
                 // interval.
                 if (_inactivityTimer != null)
                 {
                     _inactivityTimer.Stop();
-                    _inactivityTimer.Interval = _timeoutSeconds * 1000;
+                    _inactivityTimer.Interval = extendedSeconds * 1000;
                     _inactivityTimer.Start();
                 }
                 if (_fallbackTimer != null)
                 {
                     _fallbackTimer.Stop();
-                    _fallbackTimer.Interval = _timeoutSeconds * 1000;
+                    _fallbackTimer.Interval = extendedSeconds * 1000;
                     _fallbackTimer.Start();
                 }
                 return AndroidApp.StartCommandResult.NotSticky;
@@ -131,6 +133,8 @@ namespace liangleme.Platforms.Android
                     _smsSendTimer.Dispose();
                     _smsSendTimer = null;
                 }
+                // 取消发送后同样重新开始计时
+                ResetTimers();
                 return AndroidApp.StartCommandResult.NotSticky;
             }
 
@@ -147,8 +151,8 @@ namespace liangleme.Platforms.Android
             // the load finishes. A value that fails to parse also leaves it unchanged.
             LoadMaxRemindersSetting();
             // The timeout is adjusted after the intent extras are read. A restart through a plain
-            // start intent reuses the previous _timeoutSeconds, which may already be adjusted or
-            // extended, and adjusts it again.
+            // start intent reuses the previous _timeoutSeconds, which may already be adjusted, and
+            // adjusts it again.
             _timeoutSeconds = BatteryService.GetAdjustedTimeout(_timeoutSeconds);
 
             _sensorManager = (SensorManager?)GetSystemService(Context.SensorService);
@@ -296,6 +300,8 @@ namespace liangleme.Platforms.Android
                 _smsSendTimer.Dispose();
                 _smsSendTimer = null;
             }
+            // 晃动未必超过移动阈值，确认后同样重新开始计时
+            ResetTimers();
 
             NotificationManagerCompat notificationManager = NotificationManagerCompat.From(this);
             notificationManager.Cancel(2);
@@ -356,8 +362,7 @@ namespace liangleme.Platforms.Android
         {
             UpdateScreenBrightness();
 
-            // Brightness is the system setting value, not whether the screen is on. The result of
-            // IsScreenOn is read but does not affect this test.
+            // Brightness is the system setting scaled to 0..1, and 0 while the screen is off.
             bool isScreenOff = _lastScreenBrightness < BRIGHTNESS_THRESHOLD;
             // _lastScreenStateChange moves only when brightness changes by more than 0.01, so this
             // measures how long brightness has held steady.
@@ -375,8 +380,9 @@ namespace liangleme.Platforms.Android
             else
             {
                 // If the conditions are not met, the fallback timer restarts for another full
-                // timeout.
+                // timeout, without any extension.
                 _fallbackTimer?.Stop();
+                if (_fallbackTimer != null) _fallbackTimer.Interval = _timeoutSeconds * 1000;
                 _fallbackTimer?.Start();
             }
         }
@@ -400,8 +406,10 @@ namespace liangleme.Platforms.Android
 
                 if (windowManager != null && powerManager != null)
                 {
-                    float brightness = global::Android.Provider.Settings.System.GetFloat(ContentResolver, global::Android.Provider.Settings.System.ScreenBrightness, 0f);
+                    // 系统亮度设置的取值为 0-255
+                    float brightness = global::Android.Provider.Settings.System.GetFloat(ContentResolver, global::Android.Provider.Settings.System.ScreenBrightness, 0f) / 255f;
                     bool isScreenOn = powerManager.IsScreenOn;
+                    if (!isScreenOn) brightness = 0f;
 
                     // Small changes below 0.01 are ignored, so jitter does not reset the
                     // screen-off clock.
@@ -431,6 +439,8 @@ namespace liangleme.Platforms.Android
             // 夜间模式时段内暂停检测：不发提醒，重新开始计时
             if (NightModeService.ShouldPauseDetectionAsync().GetAwaiter().GetResult())
             {
+                _inactivityTimer?.Stop();
+                if (_inactivityTimer != null) _inactivityTimer.Interval = _timeoutSeconds * 1000;
                 _inactivityTimer?.Start();
                 return;
             }
@@ -591,9 +601,10 @@ namespace liangleme.Platforms.Android
 
         private void ResetTimers()
         {
-            // Stopping and starting again restarts the full interval. Any timer that already
-            // fired, and so stopped, is started again here.
+            // Stopping and starting again restarts the full interval, without any extension. Any
+            // timer that already fired, and so stopped, is started again here.
             _inactivityTimer?.Stop();
+            if (_inactivityTimer != null) _inactivityTimer.Interval = _timeoutSeconds * 1000;
             _inactivityTimer?.Start();
 
             if (_notificationTimer != null)
@@ -613,6 +624,7 @@ namespace liangleme.Platforms.Android
             if (_fallbackTimer != null)
             {
                 _fallbackTimer.Stop();
+                _fallbackTimer.Interval = _timeoutSeconds * 1000;
                 _fallbackTimer.Start();
             }
 
@@ -795,7 +807,9 @@ namespace liangleme.Platforms.Android
                     .Replace("{InactivityDuration}", formattedDuration)
                     .Replace("{CurrentTime}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                global::Android.Telephony.SmsManager.Default!.SendTextMessage(phoneNumber, null, message, null, null);
+                // 模板替换后可能超过单条短信长度，按多条拆分发送
+                var smsManager = global::Android.Telephony.SmsManager.Default!;
+                smsManager.SendMultipartTextMessage(phoneNumber, null, smsManager.DivideMessage(message), null, null);
 
                 // The duration covers the settings reads as well as the send call. Both are
                 // measured from startTime.
