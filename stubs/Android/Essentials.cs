@@ -1,5 +1,5 @@
 // Stand-in for the Android side of MAUI Essentials: the phone's preferences, file system, device info, battery,
-// gyroscope, address book, launcher and permissions, installed where MAUI would find them on a phone.
+// gyroscope, address book and permissions, installed where MAUI would find them on a phone.
 using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
@@ -24,7 +24,6 @@ static class Essentials
         Set(typeof(Battery), "SetDefault", new PhoneBattery());
         Set(typeof(Gyroscope), "SetDefault", new PhoneGyroscope());
         Set(typeof(Contacts), "SetDefault", new PhoneContacts());
-        Set(typeof(Launcher), "SetDefault", new PhoneLauncher());
 
         // Permissions has no setter: its platform check and request answer from the phone's permission state.
         if (_permissions == null)
@@ -149,24 +148,5 @@ static class Essentials
                 throw new PermissionException("ContactsRead permission was not granted: Denied");
             lock (Device.Lock) return Task.FromResult<IEnumerable<Contact>>(Device.AddressBook.ToList());
         }
-    }
-
-    sealed class PhoneLauncher : ILauncher
-    {
-        /// <summary>Android opens a URI in an app for its scheme: this phone has a browser, dialer, messages and mail.</summary>
-        static bool HasApp(Uri uri) => uri.Scheme is "http" or "https" or "tel" or "sms" or "smsto" or "mailto";
-
-        public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(HasApp(uri));
-
-        public Task<bool> OpenAsync(Uri uri)
-        {
-            if (!HasApp(uri))
-                throw new Android.Content.ActivityNotFoundException($"No Activity found to handle Intent {{ act=android.intent.action.VIEW dat={uri} }}");
-            Device.Print($">> OPEN {uri}");
-            return Task.FromResult(true);
-        }
-
-        public Task<bool> OpenAsync(OpenFileRequest request) => throw new NotSupportedException();
-        public Task<bool> TryOpenAsync(Uri uri) => OpenAsync(uri);
     }
 }
