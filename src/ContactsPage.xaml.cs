@@ -2,9 +2,8 @@ using liangleme.Data;
 using Microsoft.Maui.Controls;
 using System.Linq;
 using Contact = liangleme.Data.Contact;
-using Contactss = Microsoft.Maui.ApplicationModel.Communication.Contacts;
-using Contactt = Microsoft.Maui.ApplicationModel.Communication.Contact;
-using Contactp = Microsoft.Maui.ApplicationModel.Communication.ContactPhone;
+using DeviceContacts = Microsoft.Maui.ApplicationModel.Communication.Contacts;
+using DeviceContact = Microsoft.Maui.ApplicationModel.Communication.Contact;
 
 namespace liangleme
 {
@@ -356,7 +355,7 @@ namespace liangleme
                 }
 
                 // 获取设备联系人
-                var contacts = await Contactss.Default.GetAllAsync();
+                var contacts = await DeviceContacts.Default.GetAllAsync();
                 
                 // A null or empty result from the address book ends the import with a hint.
                 if (contacts == null || !contacts.Any())
@@ -369,7 +368,7 @@ namespace liangleme
                 var sortedContacts = contacts.OrderBy(c => c.DisplayName).ToList();
                 
                 // 创建可观察集合用于搜索
-                var observableContacts = new System.Collections.ObjectModel.ObservableCollection<Contactt>(sortedContacts);
+                var observableContacts = new System.Collections.ObjectModel.ObservableCollection<DeviceContact>(sortedContacts);
                 
                 // 创建搜索框
                 var searchBar = new SearchBar
@@ -447,16 +446,16 @@ namespace liangleme
                 contactPicker.ItemSelected += async (sender, e) =>
                 {
                     // ItemSelected can fire with a null item when the selection is cleared, so
-                    // only a real Contactt goes on to import.
-                    var selectedContacto = e.SelectedItem as Contactt;
-                    if (selectedContacto != null)
+                    // only a real DeviceContact goes on to import.
+                    var selectedContact = e.SelectedItem as DeviceContact;
+                    if (selectedContact != null)
                     {
                         // 关闭弹窗
                         await Navigation.PopModalAsync();
                         
                         // 获取选中联系人的电话号码
-                        var phoneNumberb = selectedContacto.Phones.FirstOrDefault()?.PhoneNumber;
-                        if (string.IsNullOrWhiteSpace(phoneNumberb))
+                        var phoneNumber = selectedContact.Phones.FirstOrDefault()?.PhoneNumber;
+                        if (string.IsNullOrWhiteSpace(phoneNumber))
                         {
                             await DisplayAlert("提示", "选中的联系人没有电话号码", "确定");
                             return;
@@ -467,7 +466,7 @@ namespace liangleme
                         // The duplicate check compares the first device number with stored numbers
                         // as exact strings. The same number written with different spacing or a
                         // prefix counts as new. Names are not compared.
-                        if (existingContacts.Any(c => c.PhoneNumber == phoneNumberb))
+                        if (existingContacts.Any(c => c.PhoneNumber == phoneNumber))
                         {
                             await DisplayAlert("提示", "该联系人已存在", "确定");
                             return;
@@ -478,8 +477,8 @@ namespace liangleme
                         // contacts give SortOrder 3.
                         var newContact = new Contact
                         {
-                            Name = selectedContacto.DisplayName ?? "未知姓名",
-                            PhoneNumber = phoneNumberb,
+                            Name = selectedContact.DisplayName ?? "未知姓名",
+                            PhoneNumber = phoneNumber,
                             IsPrimary = existingContacts.Count == 0,
                             SortOrder = existingContacts.Count + 1,
                         };
