@@ -12,7 +12,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using AndroidX.Work;
 using System.Threading.Tasks;
-using liangleme.Services;
 using System.Linq;
 
 namespace liangleme
@@ -96,9 +95,6 @@ namespace liangleme
         {
             try
             {
-                // isFirstLaunch is computed but not read; ShowPermissionGuideAndRequest checks the
-                // same preference key itself.
-                bool isFirstLaunch = !Preferences.ContainsKey("FirstLaunchCompleted");
                 // 检查是否是首次启动或权限尚未授予
                 await ShowPermissionGuideAndRequest();
                 
@@ -329,12 +325,12 @@ namespace liangleme
             var thresholdStr = await DatabaseHelper.Database.GetSettingAsync("Threshold", "0.1");
             // A stored value that does not parse falls back to 0.1, the same as a missing setting.
             // Negative or zero values are passed through unchanged.
-            double threshold = double.TryParse(thresholdStr, out double t) ? t : 0.1;
+            double threshold = double.TryParse(thresholdStr, out double parsedThreshold) ? parsedThreshold : 0.1;
             
             var timeoutStr = await DatabaseHelper.Database.GetSettingAsync("DetectionInterval", "60");
             // DetectionInterval is read as whole units: "90" gives 90, and "1.5" fails to parse
             // and becomes 60.
-            int timeout = int.TryParse(timeoutStr, out int t2) ? t2 : 60;
+            int timeout = int.TryParse(timeoutStr, out int parsedTimeout) ? parsedTimeout : 60;
 
             // The extras keep their types, a double for Threshold and an int for Timeout. The
             // service must read them with the matching getters.
@@ -534,7 +530,7 @@ namespace liangleme
                         
                         // 更新状态
                         _isServiceRunning = false;
-                        this.UpdateServiceStatus();
+                        UpdateServiceStatus();
                         StopGyroscopeMonitoring();
                         
                         // 清除所有系统通知

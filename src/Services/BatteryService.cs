@@ -182,10 +182,10 @@ namespace liangleme.Services
             {
                 case BatteryMode.LowBattery:
                     // 低电量模式下，延长超时时间（节电）
-                    return (int)(baseTimeoutSeconds * 2);
+                    return baseTimeoutSeconds * 2;
                 case BatteryMode.PowerSaving:
                     // 省电模式下，大幅延长超时时间
-                    return (int)(baseTimeoutSeconds * 3);
+                    return baseTimeoutSeconds * 3;
                 case BatteryMode.Charging:
                     // 充电模式下，缩短超时时间（提高响应速度）
                     return Math.Max((int)(baseTimeoutSeconds * 0.7), 30);

@@ -161,9 +161,9 @@ namespace liangleme.Platforms.Android
                 _gyroscopeSensor = _sensorManager.GetDefaultSensor(SensorType.Gyroscope);
                 if (_gyroscopeSensor != null)
                 {
-                    // The battery-adjusted rate is cast through int because the helper's return
-                    // type differs from SensorDelay.
-                    SensorDelay samplingRate = (SensorDelay)(int)BatteryService.GetAdjustedSamplingRate((int)SensorDelay.Normal);
+                    // The battery-adjusted rate is cast because the helper works on int levels, not
+                    // SensorDelay.
+                    SensorDelay samplingRate = (SensorDelay)BatteryService.GetAdjustedSamplingRate((int)SensorDelay.Normal);
                     _sensorManager.RegisterListener(this, _gyroscopeSensor, samplingRate);
                     _isGyroscopeAvailable = true;
                 }
@@ -499,7 +499,7 @@ namespace liangleme.Platforms.Android
                     bool isSmsEnabled = BatteryService.IsSmsEnabled();
                     if (isSmsEnabled)
                     {
-                        _smsSendTimer = new System.Timers.Timer(30 * 1000);
+                        _smsSendTimer = new System.Timers.Timer(SMS_SEND_DELAY * 1000);
                         _smsSendTimer.Elapsed += OnSmsSendDelayTimeout;
                         _smsSendTimer.AutoReset = false;
                         _smsSendTimer.Start();
@@ -957,7 +957,6 @@ namespace liangleme.Platforms.Android
         private bool IsServiceRunning(Type serviceType)
         {
             AndroidApp.ActivityManager? activityManager = (AndroidApp.ActivityManager?)ApplicationContext!.GetSystemService(Context.ActivityService);
-            string? serviceName = serviceType.FullName;
 
             foreach (AndroidApp.ActivityManager.RunningServiceInfo serviceInfo in activityManager!.GetRunningServices(int.MaxValue)!)
             {
